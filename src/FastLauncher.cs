@@ -153,7 +153,7 @@ internal static class FastLauncher {
         AppContext.SetSwitch("Switch.System.IO.UseLegacyPathHandling", false);
         AppContext.SetSwitch("Switch.System.IO.BlockLongPaths", false);
         try {
-            string self = Process.GetCurrentProcess().MainModule.FileName;
+            string self = Assembly.GetEntryAssembly().Location;
             long totalSize = new FileInfo(self).Length;
             string footer;
             using (FileStream input = File.OpenRead(self)) {
