@@ -12,20 +12,24 @@ using Xunit;
 /// </summary>
 public class LauncherTests : IDisposable {
     private const string Runtime = "OpsieRuntime.exe _internal/python314.dll _internal/PySide6/Qt6WebEngineCore.dll";
-    private static readonly string Built = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..");
-    private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
     public void Dispose() {
         Directory.Delete(folder, true);
     }
 
-    private static byte[] Zip(string entries, string content) {
+    /// <summary>A file that the build, in this test's configuration, put beside the given project.</summary>
+    private static string Built(string project, string file) {
+        string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        return Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", project, "bin", configuration, "net48", file);
+    }
+
+    private static byte[] Zip(string entries) {
         using (MemoryStream stream = new MemoryStream()) {
             using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Create)) {
                 foreach (string name in entries.Split(' ')) {
                     using (Stream output = archive.CreateEntry(name).Open()) {
-                        byte[] data = name == "OpsieRuntime.exe" ? File.ReadAllBytes(Path.Combine(Built, "stubs", "OpsieRuntime", "bin", Configuration, "net48", "OpsieRuntime.exe")) : Encoding.ASCII.GetBytes(content);
+                        byte[] data = name == "OpsieRuntime.exe" ? File.ReadAllBytes(Built("stubs/OpsieRuntime", name)) : new byte[0];
                         output.Write(data, 0, data.Length);
                     }
                 }
@@ -39,12 +43,12 @@ public class LauncherTests : IDisposable {
     /// then sets the byte that many from the end, if any, to the given value.
     /// </summary>
     private string Pack(string runtimeEntries, int fromEnd = 0, char value = ' ') {
-        byte[] runtime = Zip(runtimeEntries, "");
-        byte[] app = Zip("opsie-runtime.json", "{}");
+        byte[] runtime = Zip(runtimeEntries);
+        byte[] app = Zip("opsie-runtime.json");
         string trailer = "OPSIEFAST08\n" + runtime.Length.ToString("D20") + app.Length.ToString("D20") +
             Convert.ToHexStringLower(SHA256.HashData(runtime)) + Convert.ToHexStringLower(SHA256.HashData(app)) + "\n";
         MemoryStream package = new MemoryStream();
-        package.Write(File.ReadAllBytes(Path.Combine(Built, "src", "bin", Configuration, "net48", "FastLauncher.exe")));
+        package.Write(File.ReadAllBytes(Built("src", "FastLauncher.exe")));
         package.Write(runtime);
         package.Write(app);
         package.Write(Encoding.ASCII.GetBytes(trailer));
