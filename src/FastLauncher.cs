@@ -172,18 +172,18 @@ internal static class FastLauncher {
             }
             // long.Parse throws on a field that is not a number, and that is reported like any
             // other package error.
-            long appSize = long.Parse(footer.Substring(12, 20));
-            long engineSize = long.Parse(footer.Substring(32, 20));
-            long separatorSize = totalSize - FooterSize - appSize - engineSize;
+            long engineSize = long.Parse(footer.Substring(12, 20));
+            long appSize = long.Parse(footer.Substring(32, 20));
+            long separatorSize = totalSize - FooterSize - engineSize - appSize;
             // The bytes before the two archives belong to this executable. Fewer than 256 means
             // the sizes are inconsistent.
-            if (appSize <= 0 || engineSize <= 0 || separatorSize < 256) {
+            if (engineSize <= 0 || appSize <= 0 || separatorSize < 256) {
                 throw new InvalidDataException("Invalid application package size.");
             }
             // Archive order after the separator: the runtime (first size field and first hash),
             // then the app files.
-            string engineRoot = Prepare(self, separatorSize, appSize, footer.Substring(52, 64), true);
-            string appRoot = Prepare(self, separatorSize + appSize, engineSize, footer.Substring(116, 64), false);
+            string engineRoot = Prepare(self, separatorSize, engineSize, footer.Substring(52, 64), true);
+            string appRoot = Prepare(self, separatorSize + engineSize, appSize, footer.Substring(116, 64), false);
             StringBuilder argument = new StringBuilder("--opsie-project-dir " + Quote(appRoot));
             foreach (string item in args) { argument.Append(" " + Quote(item)); }
 
