@@ -112,12 +112,12 @@ internal static class FastLauncher {
                     }
                 }
                 using (ZipArchive archive = ZipFile.OpenRead(zipPath)) {
-                    string root2 = Path.GetFullPath(working) + Path.DirectorySeparatorChar;
+                    string scratchPrefix = Path.GetFullPath(working) + Path.DirectorySeparatorChar;
                     foreach (ZipArchiveEntry entry in archive.Entries) {
                         string target = Path.GetFullPath(Path.Combine(working, entry.FullName));
                         // Every entry must resolve inside the scratch folder. Entries with ".." or
                         // absolute paths are rejected before anything is written.
-                        if (!target.StartsWith(root2, StringComparison.OrdinalIgnoreCase)) {
+                        if (!target.StartsWith(scratchPrefix, StringComparison.OrdinalIgnoreCase)) {
                             throw new InvalidDataException("Invalid application asset path.");
                         }
                         if (entry.FullName.EndsWith("/")) {
