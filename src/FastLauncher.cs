@@ -174,16 +174,16 @@ internal static class FastLauncher {
             // other package error.
             long engineSize = long.Parse(footer.Substring(12, 20));
             long appSize = long.Parse(footer.Substring(32, 20));
-            long separatorSize = totalSize - FooterSize - engineSize - appSize;
+            long launcherSize = totalSize - FooterSize - engineSize - appSize;
             // The bytes before the two archives belong to this executable. Fewer than 256 means
             // the sizes are inconsistent.
-            if (engineSize <= 0 || appSize <= 0 || separatorSize < 256) {
+            if (engineSize <= 0 || appSize <= 0 || launcherSize < 256) {
                 throw new InvalidDataException("Invalid application package size.");
             }
-            // Archive order after the separator: the runtime (first size field and first hash),
-            // then the app files.
-            string engineRoot = Prepare(self, separatorSize, engineSize, footer.Substring(52, 64), true);
-            string appRoot = Prepare(self, separatorSize + engineSize, appSize, footer.Substring(116, 64), false);
+            // Archive order after the launcher's bytes: the runtime (first size field and first
+            // hash), then the app files.
+            string engineRoot = Prepare(self, launcherSize, engineSize, footer.Substring(52, 64), true);
+            string appRoot = Prepare(self, launcherSize + engineSize, appSize, footer.Substring(116, 64), false);
             StringBuilder argument = new StringBuilder("--opsie-project-dir " + Quote(appRoot));
             foreach (string item in args) { argument.Append(" " + Quote(item)); }
 
